@@ -158,7 +158,7 @@ public partial class OrderHistoryWindow : Window
             var existing = Session.Cart.FirstOrDefault(x => x.Product.id == line.product.id && x.Configuration is null);
             if (existing is null)
             {
-                Session.Cart.Add(new CartLine(line.product, line.quantity, Note: ""));
+                Session.Cart.Add(new CartLine(line.product, line.quantity, Comment: ""));
             }
             else
             {

@@ -86,7 +86,7 @@ public partial class ShopWindow:Window
  /// decode handles entities left in the text. The replace removes a literal "&amp;nbsp;" still
  /// present after both decodes.
  /// </summary>
- private static string PlainText(string value)=>string.IsNullOrWhiteSpace(value)?"":WebUtility.HtmlDecode(Regex.Replace(WebUtility.HtmlDecode(value),"<[^>]+>",string.Empty)).Replace("&nbsp;"," ").Trim();
+ internal static string PlainText(string value)=>string.IsNullOrWhiteSpace(value)?"":WebUtility.HtmlDecode(Regex.Replace(WebUtility.HtmlDecode(value),"<[^>]+>",string.Empty)).Replace("&nbsp;"," ").Trim();
  private async Task LoadLatestOrderAsync()
  {
   LatestOrderLoading.Visibility=Visibility.Visible;
