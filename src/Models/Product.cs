@@ -29,5 +29,6 @@ namespace Dalmenix.Shop.Models
         string? manual_button_label = "Download Manual"
     )
     {
+        public override string ToString() => $"{sku}  {name}";
     }
 }
