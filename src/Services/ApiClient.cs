@@ -9,15 +9,19 @@ namespace Dalmenix.Shop.Services;
 
 public sealed class ApiClient
 {
+    /// <summary>
+    /// The site's root address: SHOP_SITE_URL where it is set, else the shop's own site.
+    /// </summary>
+    internal static readonly Uri SiteUrl = new(Environment.GetEnvironmentVariable("SHOP_SITE_URL") is { Length: > 0 } site ? site : "https://dalmenix.dk/");
     private readonly HttpClient _http = new()
     {
-        BaseAddress = new Uri("https://dalmenix.dk/wp-json/dalmenix-shop/v1/"),
+        BaseAddress = new Uri(SiteUrl, "wp-json/dalmenix-shop/v1/"),
         Timeout = TimeSpan.FromSeconds(30)
     };
 
     private const string CheckoutEndpoint = "checkout";
     private static readonly string[] CheckoutFallbackEndpoints = ["orders/create", "order"];
-    private const string EmployeeApiBase = "https://dalmenix.dk/wp-json/dalmenix-employees/v1/";
+    private static readonly string EmployeeApiBase = new Uri(SiteUrl, "wp-json/dalmenix-employees/v1/").ToString();
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
     public string? Token { get; private set; }
     public void SetToken(string token) { Token = token; _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token); }

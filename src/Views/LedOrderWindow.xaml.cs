@@ -9,7 +9,7 @@ namespace Dalmenix.Shop.Views;
 
 public partial class LedOrderWindow
 {
-    private static readonly Uri LedResolverUrl = new("https://dalmenix.dk/?dalmenix_led_order=1");
+    private static readonly Uri LedResolverUrl = new(ApiClient.SiteUrl, "?dalmenix_led_order=1");
     /// <summary>
     /// True once the environment is created and handlers are attached. Retries then only navigate.
     /// </summary>
