@@ -79,13 +79,13 @@ public partial class ProductWindow : Window
     {
         var urls = new[] { p.image }.Concat(p.gallery ?? []).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().ToList();
         await Session.Images.PreloadAsync(urls);
-        if (_product != p) return;
+        if (!ReferenceEquals(_product, p)) return;
         Gallery.Children.Clear();
         foreach (var url in urls)
         {
             var source = await Session.Images.GetAsync(url);
             // A newer call for the detailed product owns the gallery now.
-            if (_product != p) return;
+            if (!ReferenceEquals(_product, p)) return;
             if (source is null) continue;
             var thumb = new Image { Source = source, Width = 72, Height = 72, Margin = new Thickness(0, 0, 6, 6), Cursor = Cursors.Hand };
             thumb.MouseLeftButtonUp += (_, _) => ShowImage(url);
