@@ -23,6 +23,7 @@ internal sealed class Store(JsonObject data)
     public JsonObject Main(JsonObject who) => who["parent"] is { } parent ? Accounts.First(a => Int(a["id"]) == (int)parent) : who;
     public JsonObject? Manager(JsonObject who) => Main(who) == who && (bool?)who["can_manage_employees"] == true ? who : null;
     public IEnumerable<JsonObject> EmployeesOf(JsonObject main) => Employees.Where(e => Int(e["parent"]) == Int(main["id"]));
+    public JsonObject? Employee(JsonObject main, int id) => EmployeesOf(main).FirstOrDefault(e => Int(e["id"]) == id);
     public JsonObject? Product(int id) => Products.FirstOrDefault(p => Int(p["id"]) == id);
 
     public JsonObject UserInfo(JsonObject who)
@@ -47,7 +48,11 @@ internal sealed class Store(JsonObject data)
         var categories = List(Data["categories"]);
         var result = new HashSet<int> { id };
         for (var added = true; added;)
-            added = categories.Where(c => result.Contains(Int(c["parent"]))).Select(c => result.Add(Int(c["id"]))).ToList().Contains(true);
+        {
+            added = false;
+            foreach (var c in categories)
+                if (result.Contains(Int(c["parent"])) && result.Add(Int(c["id"]))) added = true;
+        }
         return result;
     }
 
