@@ -75,8 +75,8 @@ public partial class LedOrderWindow
         }
 
         StatusText.Text = "LED-bestilling · Kundeoplysninger udfyldes automatisk";
-        // Data is posted after each successful load. It is sent again when the page says it is
-        // ready, in case its script starts listening later.
+        // Data is posted after each successful load of a page on the shop's site. It is sent again
+        // when the page says it is ready, in case its script starts listening later.
         SendCustomerData();
     }
 
@@ -98,6 +98,8 @@ public partial class LedOrderWindow
         if (!_ready || Browser.CoreWebView2 is null || Session.User is null) return;
         try
         {
+            // Only a page from the shop's own site gets the data, not one a link led to elsewhere.
+            if (Uri.Compare(new Uri(Browser.CoreWebView2.Source), LedResolverUrl, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0) return;
             UserInfo user = Session.User;
             Address billing = user.billing;
             // Null billing fields become empty strings. A blank billing email falls back to the
