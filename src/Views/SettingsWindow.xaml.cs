@@ -1,4 +1,4 @@
-using System; using System.Diagnostics; using System.IO; using System.Reflection; using System.Threading.Tasks; using System.Windows; using System.Linq;
+using System; using System.Diagnostics; using System.IO; using System.Reflection; using System.Runtime.InteropServices; using System.Threading.Tasks; using System.Windows; using System.Linq;
 using Dalmenix.Shop.Services;
 namespace Dalmenix.Shop.Views;
 public partial class SettingsWindow : Window
@@ -74,6 +74,8 @@ public partial class SettingsWindow : Window
             await Session.Api.DownloadFileAsync(info.download_url, target, progress);
             if (!File.Exists(target) || new FileInfo(target).Length == 0)
                 throw new InvalidOperationException("Den downloadede installationsfil er tom eller mangler.");
+            if (!HasValidSignature(target))
+                throw new InvalidOperationException("Den downloadede installationsfil har ikke en gyldig digital signatur og startes ikke.");
 
             UpdateStatus.Text = "Opdateringen er hentet. Starter installationen...";
             UpdateButton.Content = "INSTALLERER...";
@@ -91,6 +93,28 @@ public partial class SettingsWindow : Window
             DownloadProgress.Visibility = Visibility.Collapsed;
         }
     }
+
+    /// <summary>
+    /// Windows' Authenticode check: true only when the file is signed by a trusted publisher and is
+    /// unchanged since it was signed.
+    /// </summary>
+    static bool HasValidSignature(string path)
+    {
+        var file = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = path };
+        var filePointer = Marshal.AllocHGlobal(file.cbStruct);
+        Marshal.StructureToPtr(file, filePointer, false);
+        try
+        {
+            // WTD_UI_NONE, WTD_CHOICE_FILE and WINTRUST_ACTION_GENERIC_VERIFY_V2.
+            var data = new WinTrustData { cbStruct = Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = filePointer };
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            return WinVerifyTrust(new IntPtr(-1), ref action, ref data) == 0;
+        }
+        finally { Marshal.DestroyStructure<WinTrustFileInfo>(filePointer); Marshal.FreeHGlobal(filePointer); }
+    }
+    [DllImport("wintrust.dll")] static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] struct WinTrustFileInfo { public int cbStruct; public string pcwszFilePath; public IntPtr hFile, pgKnownSubject; }
+    [StructLayout(LayoutKind.Sequential)] struct WinTrustData { public int cbStruct; public IntPtr pPolicyCallbackData, pSIPClientData; public int dwUIChoice, fdwRevocationChecks, dwUnionChoice; public IntPtr pFile; public int dwStateAction; public IntPtr hWVTStateData, pwszURLReference; public int dwProvFlags, dwUIContext; public IntPtr pSignatureSettings; }
 
     void ResetUpdateButton()
     {
