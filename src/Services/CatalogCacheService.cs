@@ -48,8 +48,9 @@ public sealed class CatalogCacheService
             // new data even if the disk write then throws.
             _snapshot = snapshot;
             var temp = _catalogFile + ".tmp";
-            await using var stream = File.Create(temp);
-            await JsonSerializer.SerializeAsync(stream, snapshot, new JsonSerializerOptions { WriteIndented = false });
+            // The stream is closed before the move, as Windows does not move a file that is still open.
+            await using (var stream = File.Create(temp))
+                await JsonSerializer.SerializeAsync(stream, snapshot, new JsonSerializerOptions { WriteIndented = false });
             File.Move(temp, _catalogFile, true);
         }
         finally { _gate.Release(); }
