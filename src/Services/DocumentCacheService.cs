@@ -49,9 +49,12 @@ public sealed class DocumentCacheService
         response.EnsureSuccessStatusCode();
 
         await using var source = await response.Content.ReadAsStreamAsync();
-        await using var target = File.Create(path);
-
-        await source.CopyToAsync(target);
+        // The body goes to a temporary file of this request's own and is moved in place only once
+        // whole, so a broken or unfinished download is never found at the cache path.
+        var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        await using (var target = File.Create(temp))
+            await source.CopyToAsync(target);
+        File.Move(temp, path, true);
 
         return path;
     }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Dalmenix.Shop.Services;
 
 namespace Dalmenix.Shop.Tests;
@@ -81,6 +83,23 @@ public class ServiceTests
         Assert.EndsWith(".bin", await cache.GetLocalFileAsync(files + "uden-endelse"));
         Assert.EndsWith(".bin", await cache.GetLocalFileAsync(files + "lang.txt", "lang.meget-lang-endelse"));
         await Assert.ThrowsAsync<HttpRequestException>(() => cache.GetLocalFileAsync(StubSite.Url + "findes/ikke.pdf"));
+
+        // A download that breaks off leaves nothing cached: the next call asks the server again.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var broken = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/afbrudt.pdf";
+        var serve = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            using var reader = new StreamReader(stream, leaveOpen: true);
+            while (await reader.ReadLineAsync() is { Length: > 0 }) { }
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\nhalvdelen"u8.ToArray());
+        });
+        await Assert.ThrowsAnyAsync<IOException>(() => cache.GetLocalFileAsync(broken));
+        await serve;
+        listener.Stop();
+        await Assert.ThrowsAsync<HttpRequestException>(() => cache.GetLocalFileAsync(broken));
     }
 
     [Fact]
