@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
@@ -16,8 +17,10 @@ public partial class CartWindow : Window
         InitializeComponent();
         Lines.ItemsSource = Session.Cart;
         // Totals follow every change to the shared cart, including changes made from other
-        // windows.
-        Session.Cart.CollectionChanged += (_, _) => RefreshTotal();
+        // windows, until this window closes.
+        NotifyCollectionChangedEventHandler refresh = (_, _) => RefreshTotal();
+        Session.Cart.CollectionChanged += refresh;
+        Closed += (_, _) => Session.Cart.CollectionChanged -= refresh;
         var shipping = Session.User?.shipping;
         Address.Text = shipping is null ? "" : $"{shipping.company}\n{shipping.address_1}\n{shipping.postcode} {shipping.city}";
         RefreshTotal();
