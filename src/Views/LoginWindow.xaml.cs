@@ -25,11 +25,18 @@ public partial class LoginWindow
         try
         {
             Session.Api.SetToken(token);
-            // The saved token is checked by fetching the user. Any failure counts as an expired
-            // session.
+            // The saved token is checked by fetching the user. A server that answers with an error
+            // counts as an expired session; one that can't be reached does not.
             Session.User = await Session.Api.MeAsync();
             new ShopWindow { WindowState = WindowState.Maximized }.Show();
             Close();
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            // The saved login is kept, so the next start signs in again once the server answers.
+            ErrorText.Text = "Serveren kunne ikke nås, så der blev ikke logget automatisk ind.\n" + ex.Message;
+            IsEnabled = true;
+            Password.Focus();
         }
         catch
         {
