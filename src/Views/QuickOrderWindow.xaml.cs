@@ -15,7 +15,7 @@ public partial class QuickOrderWindow : Window
         Status.Text = "Finder varen..."; ProductCard.Visibility = Visibility.Collapsed; AddButton.IsEnabled = false;
         try
         {
-            var page = await Session.Api!.ProductsAsync(query, 0, 1);
+            var page = await Session.Api.ProductsAsync(query, 0, 1);
             _selectedProduct = page.items.FirstOrDefault(x => string.Equals(x.sku, query, StringComparison.OrdinalIgnoreCase)) ?? page.items.FirstOrDefault();
             if (_selectedProduct is null)
             { Status.Text = "Varen blev ikke fundet. Kontrollér varenummeret eller søg på produktnavnet."; SearchInput.SelectAll(); SearchInput.Focus(); return; }

@@ -35,7 +35,7 @@ public partial class SettingsWindow : Window
         UpdateStatus.Text = "Kontrollerer om der findes en nyere version...";
         try
         {
-            var info = await Session.Api!.UpdateInfoAsync(_version);
+            var info = await Session.Api.UpdateInfoAsync(_version);
             if (!Version.TryParse(info.latest_version, out var latest) || latest <= Version.Parse(_version))
             {
                 UpdateStatus.Text = "Programmet er opdateret. Du kører den nyeste version.";
